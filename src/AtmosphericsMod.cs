@@ -2,6 +2,8 @@ using System;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(PrileNor.AtmosphericsMod), "PrileNor", "1.0.0", "PrileNor")]
+
 namespace PrileNor;
 
 public class AtmosphericsMod : MelonMod
