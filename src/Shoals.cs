@@ -45,8 +45,9 @@ namespace PrileNor
             if (s_spiral == null) { BuildSpiral(); }
             Vector2Int c = new Vector2Int(Mathf.FloorToInt(around.x / Cell), Mathf.FloorToInt(around.z / Cell));
             // The queue is rebuilt only after moving more than 2 cells. A shift of (2,0) gives 4
-            // and keeps it; (2,1) gives 5 and rebuilds.
-            if ((c - s_lastCenter).sqrMagnitude > 4)
+            // and keeps it; (2,1) gives 5 and rebuilds. After a reset it is always rebuilt: the
+            // distance from the int.MinValue marker overflows and can come out small.
+            if (s_lastCenter.x == int.MinValue || (c - s_lastCenter).sqrMagnitude > 4)
             {
                 s_lastCenter = c;
                 s_pending.Clear(); s_pendingIndex = 0;

@@ -82,7 +82,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
-        internal int DrawnFrame = int.MinValue;
+        internal int DrawnFrame = -10;
 
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
