@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Weather;
+using Il2CppStylizedWater2;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
@@ -80,7 +81,7 @@ internal static class Print
                     RenderTexture rt = cam.targetTexture;
                     Console.WriteLine($"  Camera: enabled {cam.enabled}, type {cam.cameraType}, target {(rt != null ? $"{rt.name} {rt.width}x{rt.height}" : "screen")}, far {cam.farClipPlane:0.#}, mask {cam.cullingMask}");
                     Console.WriteLine($"    drew (frame {cam.LastRenderFrame}): {string.Join(", ", cam.LastRenderers.Select(x => x.name))}");
-                    Console.WriteLine($"    features: {string.Join(", ", cam.LastFeatures.Select(x => x.name))}");
+                    Console.WriteLine($"    features: {string.Join(", ", cam.LastFeatures.Select(Feature))}");
                     break;
                 case UniversalAdditionalCameraData d:
                     Console.WriteLine($"  UniversalAdditionalCameraData: renderShadows {d.renderShadows}, postProcessing {d.renderPostProcessing}");
@@ -94,6 +95,9 @@ internal static class Print
             }
         }
     }
+
+    private static string Feature(ScriptableRendererFeature f) =>
+        f is StylizedWaterRenderFeature w ? $"{f.name} (SSR {(w.screenSpaceReflectionSettings.enable ? "on" : "off")})" : f.name;
 
     private static void Material(Material m)
     {
