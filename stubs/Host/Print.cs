@@ -101,7 +101,7 @@ internal static class Print
 
     private static void Material(Material m)
     {
-        Console.WriteLine($"    material {m.name}: shader {m.shader?.name}, queue {m.renderQueue}, keywords [{string.Join(' ', m.Keywords)}]");
+        Console.WriteLine($"    material {m.name}: shader {m.shader?.name}, queue {m.renderQueue}, keywords [{string.Join(' ', m.Keywords)}], offset {m.mainTextureOffset.x:0.#####}");
         foreach (var kv in m.Values.OrderBy(kv => Shader.NameOf(kv.Key), StringComparer.Ordinal))
         {
             string v = kv.Value switch
