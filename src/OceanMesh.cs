@@ -508,6 +508,8 @@ internal sealed partial class OceanMesh
         float variety = Mathf.Clamp(AtmosphericsMod.Cfg.WaterColorVariety.Value, 0f, 2f);
         bool tint = (SkyQuality.Level >= 1 && variety > 0.01f) || whitecaps;
         SetTint(tint);
+        // Without the tint shader SetTint keeps the layer off, and nothing is tinted.
+        tint = _tintOn;
         float light = Lighting.Daylight;
 
         // Here h reaches 1 at 45% of the maximum amplitude. The floor keeps the divisor from going

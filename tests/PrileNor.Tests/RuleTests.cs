@@ -189,3 +189,55 @@ public class RuleTests
         return go;
     }
 }
+
+/// <summary>The planar reflection's failure latch, on a sea and camera made in this process.</summary>
+public class ReflectionLatchTests
+{
+    private static bool s_failReflection;
+
+    [Fact]
+    public void AFailedReflectionStaysOffUntilTheSceneChanges()
+    {
+        AtmosphericsMod.Log ??= new MelonLogger.Instance("PrileNor");
+        AtmosphericsMod.Cfg ??= new AtmoConfig();
+        UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += (System.Action<UnityEngine.Rendering.ScriptableRenderContext, Camera>)((_, cam) =>
+        {
+            if (s_failReflection && cam.cameraType == CameraType.Reflection) throw new InvalidOperationException("render failed");
+        });
+        var sea = new GameObject("LatchSea") { layer = 4 };
+        sea.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-500f, 0f, -500f), new Vector3(500f, 0f, 500f) } };
+        sea.AddComponent<Il2CppStylizedWater2.WaterObject>().meshRenderer = sea.AddComponent<MeshRenderer>();
+        sea.GetComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+        var eye = new GameObject("LatchCamera") { tag = "MainCamera" };
+        eye.transform.position = new Vector3(0f, 10f, 0f);
+        Camera main = eye.AddComponent<Camera>();
+        float Enabled()
+        {
+            Time.Advance(1f / 60f);
+            Ocean.Tick();
+            Reflections.Render();
+            main.Render();
+            return Ocean.Material.GetFloat("_PlanarReflectionsEnabled");
+        }
+        try
+        {
+            Ocean.Reset();
+            Enabled();
+            Assert.Equal(1f, Enabled());
+            s_failReflection = true;
+            Assert.Equal(0f, Enabled());
+            s_failReflection = false;
+            Assert.Equal(0f, Enabled());   // latched off, though the render would work again
+            Ocean.Reset();                 // a new scene clears the latch
+            Enabled();
+            Assert.Equal(1f, Enabled());
+        }
+        finally
+        {
+            s_failReflection = false;
+            Ocean.Reset();
+            UnityEngine.Object.Destroy(sea);
+            UnityEngine.Object.Destroy(eye);
+        }
+    }
+}
