@@ -84,8 +84,6 @@ namespace UnityEngine
             t.Attach(this);
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public Transform transform => (Transform)Components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -227,7 +225,6 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
-        public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
 
         /// <summary>The host's frame step.</summary>
@@ -235,7 +232,6 @@ namespace UnityEngine
         {
             deltaTime = dt;
             unscaledTime += dt;
-            time += dt;
             frameCount++;
         }
     }

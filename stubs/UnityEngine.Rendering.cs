@@ -76,7 +76,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -167,7 +166,6 @@ namespace UnityEngine
         public float GetFloat(int id) => Get(id, 0f);
         public void SetColor(string n, Color c) => Values[Shader.PropertyToID(n)] = c;
         public void SetColor(int id, Color c) => Values[id] = c;
-        public Color GetColor(string n) => Get(Shader.PropertyToID(n), Color.clear);
         public Color GetColor(int id) => Get(id, Color.clear);
         public void SetVector(int id, Vector4 v) => Values[id] = v;
         public Vector4 GetVector(int id) => Get(id, default(Vector4));
@@ -176,7 +174,6 @@ namespace UnityEngine
         public Texture GetTexture(int id) => Get<Texture>(id, null);
         public void EnableKeyword(string k) => Keywords.Add(k);
         public void DisableKeyword(string k) => Keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => Keywords.Contains(k);
 
         public Texture mainTexture { get => GetTexture(Shader.PropertyToID("_MainTex")); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get; set; }
@@ -207,7 +204,6 @@ namespace UnityEngine
 
         internal void Resize(int w, int h) { width = w; height = h; _pixels = new Color[w * h]; }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixels32(Il2CppStructArray<Color32> px)
         {
             for (int i = 0; i < _pixels.Length && i < px.Length; i++)
@@ -228,9 +224,8 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
-        public bool IsCreated { get; private set; }
-        public bool Create() => IsCreated = true;
-        public void Release() => IsCreated = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public static class ImageConversion
