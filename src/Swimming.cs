@@ -229,6 +229,8 @@ static class Swimming
     internal static void OnTeleport()
     {
         if (Active) End(Game.Movement, keepMomentum: false);
+        // The jump is no movement, so the next tick starts the velocity afresh.
+        s_hasPrev = false;
     }
 
     // ---------------------------------------------------------------- swim

@@ -158,6 +158,11 @@ public class SeaTests
         var p = Positions(o);
         Assert.Equal(new Vector3(-5f, 1f, 0f), p[0]);
         Assert.InRange(p[1].z - p[0].z, 2.5f, 3.5f);
+
+        // Put straight into deep water, the player swims there: the jump is no entry speed.
+        Vector3 q = Positions(Play("scene Main; frames 10; teleport 100 -1.3 0; frames 120; status"))[0];
+        Assert.InRange(q.x, 99f, 101f);
+        Assert.InRange(q.y, -2f, -0.5f);
     }
 
     [Fact]
