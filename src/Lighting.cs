@@ -1,6 +1,8 @@
 using Il2CppScheduleOne.Weather;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
+// UnityEngine has a ShadowResolution of its own; the URP asset takes this one.
+using ShadowResolution = UnityEngine.Rendering.Universal.ShadowResolution;
 
 namespace PrileNor
 {
@@ -86,7 +88,14 @@ namespace PrileNor
             if (UnityEngine.Time.frameCount == s_lastFrame) return;
             s_lastFrame = UnityEngine.Time.frameCount;
 
-            if (!AtmosphericsMod.Cfg.Lighting.Value) { Sky.Hide(); return; }
+            if (!AtmosphericsMod.Cfg.Lighting.Value)
+            {
+                Sky.Hide();
+                // Apply no longer runs, so the game's clouds get their own density back here.
+                Material sky = s_dnc != null && s_cloudDensity.Has ? SkyMaterial() : null;
+                if (sky != null) { float bd = Base(ref s_cloudDensity, sky.GetFloat(CloudDensityID)); sky.SetFloat(CloudDensityID, bd); Wrote(ref s_cloudDensity, bd); }
+                return;
+            }
 
             if (s_dnc == null)
             {

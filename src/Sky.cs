@@ -38,7 +38,7 @@ internal static class Sky
     private static int s_builtLevel = -1;
 
     private static GameObject s_root, s_aGo, s_bGo, s_glowGo, s_sunGo, s_moonGo;
-    private static Mesh s_aMesh, s_bMesh, s_glowMesh;
+    private static Mesh s_aMesh, s_bMesh, s_glowMesh, s_quad;
     private static Material s_aMat, s_bMat, s_glowMat, s_sunMat, s_moonMat;
     private static Vector3[] s_dirs;
     private static Color[] s_aColors, s_bColors, s_glowColors;
@@ -56,6 +56,15 @@ internal static class Sky
     private static void Destroy()
     {
         try { if (s_root != null) UnityEngine.Object.Destroy(s_root); } catch { }
+        // The meshes, materials and disc textures are not children of the root, so they go by
+        // hand. The photos stay loaded for the next build.
+        try
+        {
+            foreach (UnityEngine.Object o in new UnityEngine.Object[] { s_aMesh, s_bMesh, s_glowMesh, s_quad, s_aMat, s_bMat, s_glowMat,
+                     s_sunMat, s_moonMat, s_sunMat != null ? s_sunMat.mainTexture : null, s_moonMat != null ? s_moonMat.mainTexture : null })
+                if (o != null) UnityEngine.Object.Destroy(o);
+        }
+        catch { }
         s_root = s_aGo = s_bGo = s_glowGo = s_sunGo = s_moonGo = null;
     }
 
@@ -181,7 +190,7 @@ internal static class Sky
         s_bGo = MakeObject("SkyB", s_bMesh, s_bMat, skyLayer);
         s_glowGo = MakeObject("Glow", s_glowMesh, s_glowMat, skyLayer);
 
-        Mesh quad = Quad();
+        Mesh quad = s_quad = Quad();
         s_sunMat = new Material(shader) { name = "PrileNor_Sun", renderQueue = DiscQueue };
         s_sunMat.mainTexture = SunTexture();
         s_moonMat = new Material(shader) { name = "PrileNor_Moon", renderQueue = DiscQueue };

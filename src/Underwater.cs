@@ -49,7 +49,8 @@ static class Underwater
         if (wantUnder && !Active) Enter();
         else if (!wantUnder && Active && s_blend <= 0f) Restore();
 
-        if (Active) Apply(cam);
+        // Without a camera there is no depth to darken by; the fade then ends in Restore.
+        if (Active && cam != null) Apply(cam);
     }
 
     static void Enter()

@@ -20,6 +20,8 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
     public enum LightShadows { None, Hard, Soft }
+    // The engine's own quality-settings enum: URP has one of the same name, as in the game's build.
+    public enum ShadowResolution { Low, Medium, High, VeryHigh }
 
     public sealed class Mesh : Object
     {
