@@ -190,8 +190,8 @@ namespace PrileNor
 
             // This is the midpoint of rise and set. For rise 6 and set 20 it is 13, so hours
             // between 2 and 13 count as morning and every other hour uses the evening tints.
-            float sunriseHour = (rise + set) * 0.5f;
-            float morning = hour < sunriseHour && hour > rise - 4f ? 1f : 0f;
+            float middayHour = (rise + set) * 0.5f;
+            float morning = hour < middayHour && hour > rise - 4f ? 1f : 0f;
 
             // Golden is 0 at -3°, peaks at 3° and ends at 18°. Afterglow peaks at -2.5°, blue at
             // -7°. Night ramps from 0 at -6° to 1 at -14°, and day from 0 at 4° to 1 at 24°.
@@ -253,19 +253,18 @@ namespace PrileNor
                 // luminance; morning tints are paler than evening ones. The
                 // lower bands are also brightened to restore what the hue
                 // blend costs.
-                float tm = morning;
-                Color goldH = Color.Lerp(new Color(1.00f, 0.60f, 0.14f), new Color(1.00f, 0.80f, 0.60f), tm);
-                Color goldU = Color.Lerp(new Color(0.96f, 0.36f, 0.14f), new Color(1.00f, 0.74f, 0.70f), tm);
-                Color goldZ = Color.Lerp(new Color(0.62f, 0.38f, 0.42f), new Color(0.64f, 0.66f, 0.86f), tm);
+                Color goldH = Color.Lerp(new Color(1.00f, 0.60f, 0.14f), new Color(1.00f, 0.80f, 0.60f), morning);
+                Color goldU = Color.Lerp(new Color(0.96f, 0.36f, 0.14f), new Color(1.00f, 0.74f, 0.70f), morning);
+                Color goldZ = Color.Lerp(new Color(0.62f, 0.38f, 0.42f), new Color(0.64f, 0.66f, 0.86f), morning);
                 lo = TintKeepLum(lo, goldH, Mathf.Clamp01(tg * 0.9f))
-                     * (1f + Mathf.Lerp(0.6f, 0.4f, tm) * tg);
+                     * (1f + Mathf.Lerp(0.6f, 0.4f, morning) * tg);
                 mid = TintKeepLum(mid, goldU, Mathf.Clamp01(tg * 0.85f))
                       * (1f + 0.25f * tg);
-                up = TintKeepLum(up, goldZ, Mathf.Clamp01(tg * Mathf.Lerp(0.7f, 0.55f, tm)));
+                up = TintKeepLum(up, goldZ, Mathf.Clamp01(tg * Mathf.Lerp(0.7f, 0.55f, morning)));
 
-                Color coolH = Color.Lerp(new Color(1.00f, 0.42f, 0.18f), new Color(1.00f, 0.66f, 0.50f), tm);
-                Color coolU = Color.Lerp(new Color(0.82f, 0.28f, 0.36f), new Color(0.92f, 0.56f, 0.66f), tm);
-                Color coolZ = Color.Lerp(new Color(0.34f, 0.24f, 0.44f), new Color(0.48f, 0.46f, 0.70f), tm);
+                Color coolH = Color.Lerp(new Color(1.00f, 0.42f, 0.18f), new Color(1.00f, 0.66f, 0.50f), morning);
+                Color coolU = Color.Lerp(new Color(0.82f, 0.28f, 0.36f), new Color(0.92f, 0.56f, 0.66f), morning);
+                Color coolZ = Color.Lerp(new Color(0.34f, 0.24f, 0.44f), new Color(0.48f, 0.46f, 0.70f), morning);
                 // Afterglow: the low band is kept slightly more luminous so it
                 // doesn't darken into the night below.
                 lo = TintKeepLum(lo, coolH, Mathf.Clamp01(tafter * 0.85f)) * (1f + 0.30f * tafter);
@@ -360,10 +359,10 @@ namespace PrileNor
                 };
                 try
                 {
-                    MeshRenderer inj = s_dnc._skyRenderer;
+                    MeshRenderer skyRenderer = s_dnc._skyRenderer;
                     // The game's sky renderer supplies the layer and a size. Both are 0 if it is
                     // absent.
-                    Sky.Tick(in frame, sky, inj != null ? inj.gameObject.layer : 0, inj != null ? inj.bounds.extents.x : 0f);
+                    Sky.Tick(in frame, sky, skyRenderer != null ? skyRenderer.gameObject.layer : 0, skyRenderer != null ? skyRenderer.bounds.extents.x : 0f);
                 }
                 catch (System.Exception ex) { AtmosphericsMod.Verbose("Sky layers failed: " + ex.Message); }
             }

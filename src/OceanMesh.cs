@@ -451,8 +451,8 @@ internal sealed partial class OceanMesh
     {
         // Each frame covers at most ShoalBudget slots, so a full pass takes ceil(near count /
         // 2500) frames. Vertices outside the near square are never revisited and stay at 1.
-        int bands = Math.Min(ShoalBudget, _nearIdx.Length);
-        for (int i = 0; i < bands; i++)
+        int count = Math.Min(ShoalBudget, _nearIdx.Length);
+        for (int i = 0; i < count; i++)
         {
             if (_shoalCursor >= _nearIdx.Length)
             {
@@ -635,28 +635,28 @@ internal sealed partial class OceanMesh
         c = Rgb.Lerp(c, Foam, foam);
 
         // Alpha is the strength of the colour layer.
-        float pad = 0.18f + (0.14f * hi) + (0.10f * lo) + (0.30f * Math.Abs(a - 0.5f)) + (0.12f * wide)
+        float alpha = 0.18f + (0.14f * hi) + (0.10f * lo) + (0.30f * Math.Abs(a - 0.5f)) + (0.12f * wide)
             + (0.08f * Math.Clamp(slope * 5f, 0f, 1f));
 
         // Distance fade.
-        pad *= variety;
+        alpha *= variety;
         // The colour layer is full strength out to 120 m and gone by 700 m.
-        pad *= 1f - SmoothStep01((dist - 120f) / 580f);
+        alpha *= 1f - SmoothStep01((dist - 120f) / 580f);
 
         // Shoals fade the colour with the surface itself.
-        pad *= 0.35f + (0.65f * shoal);
+        alpha *= 0.35f + (0.65f * shoal);
 
         // Foam overrides the ceiling on purpose.
-        pad = Math.Max(pad, foam * 0.75f);
+        alpha = Math.Max(alpha, foam * 0.75f);
 
         // Upper bound.
-        pad = Math.Clamp(pad, 0f, 0.85f);
+        alpha = Math.Clamp(alpha, 0f, 0.85f);
 
         // RGB is computed in linear light and written as sRGB.
         o.r = ToByte(LinearToSrgb(c.R * light));
         o.g = ToByte(LinearToSrgb(c.G * light));
         o.b = ToByte(LinearToSrgb(c.B * light));
-        o.a = ToByte(pad);
+        o.a = ToByte(alpha);
     }
 
     private static float SmoothStep01(float t)

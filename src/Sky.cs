@@ -218,8 +218,8 @@ internal static class Sky
             // Eases ring spacing so that steps are coarse near the horizon and fine near the
             // zenith. With 36 rings the first step is about 5.3° (to -0.74°) and the last about
             // 0.07°.
-            float cos = 1f - (1f - t) * (1f - t);
-            float elevDeg = Mathf.Lerp(MinElev, 90f, cos);
+            float eased = 1f - (1f - t) * (1f - t);
+            float elevDeg = Mathf.Lerp(MinElev, 90f, eased);
             float ev = elevDeg * Mathf.Deg2Rad;
             float sy = Mathf.Sin(ev), cy = Mathf.Cos(ev);
             for (int s = 0; s <= segs; s++)
@@ -380,11 +380,10 @@ internal static class Sky
     {
         Kind a = Kind.Day, b = Kind.Day;
         float wa = -1f, wb = -1f;
-        Color[] tints = s_tints;
         for (int k = 0; k < Names.Length; k++)
         {
             if (s_photos[k] == null) continue;
-            float v = Weight((Kind)k, in f, out tints[k]);
+            float v = Weight((Kind)k, in f, out s_tints[k]);
             // Keeps the two largest weights. The strict > means that on a tie the earlier Kind
             // wins. wa stays below zero only when no photo loaded, since weights are never
             // negative.
@@ -403,9 +402,9 @@ internal static class Sky
         // line each photo's sun up with the real sun's azimuth
         float sunAz = Mathf.Atan2(f.ToSun.z, f.ToSun.x) / (Mathf.PI * 2f);
 
-        ApplyPhoto(s_aGo, s_aMat, s_aMesh, s_aColors, s_photos[(int)a], tints[(int)a], 1f, sunAz, in f, colors);
+        ApplyPhoto(s_aGo, s_aMat, s_aMesh, s_aColors, s_photos[(int)a], s_tints[(int)a], 1f, sunAz, in f, colors);
         if (frac > 0.003f && s_photos[(int)b] != null)
-            ApplyPhoto(s_bGo, s_bMat, s_bMesh, s_bColors, s_photos[(int)b], tints[(int)b], frac, sunAz, in f, colors);
+            ApplyPhoto(s_bGo, s_bMat, s_bMesh, s_bColors, s_photos[(int)b], s_tints[(int)b], frac, sunAz, in f, colors);
         else if (s_bGo.activeSelf) s_bGo.SetActive(false);
     }
 
@@ -452,13 +451,11 @@ internal static class Sky
         // With the sun straight up or down, horizontal direction is undefined, so a fixed axis
         // stands in.
         toSunH = toSunH.sqrMagnitude > 0.000001f ? toSunH.normalized : Vector3.forward;
-        float k = f.Strength;
-        float warm = Mathf.Max(f.Golden, f.Afterglow * 0.8f) * k;
-        float mg = f.Morning;
-        Color orange = Color.Lerp(new Color(1f, 0.62f, 0.12f), new Color(1f, 0.86f, 0.62f), mg);
-        Color red = Color.Lerp(new Color(1f, 0.32f, 0.08f), new Color(1f, 0.66f, 0.55f), mg);
-        Color ultra = Color.Lerp(new Color(0.85f, 0.45f, 0.55f), new Color(0.95f, 0.7f, 0.75f), mg);
-        float aureole = f.Day * f.Clarity * 0.3f * k;
+        float warm = Mathf.Max(f.Golden, f.Afterglow * 0.8f) * f.Strength;
+        Color orange = Color.Lerp(new Color(1f, 0.62f, 0.12f), new Color(1f, 0.86f, 0.62f), f.Morning);
+        Color red = Color.Lerp(new Color(1f, 0.32f, 0.08f), new Color(1f, 0.66f, 0.55f), f.Morning);
+        Color ultra = Color.Lerp(new Color(0.85f, 0.45f, 0.55f), new Color(0.95f, 0.7f, 0.75f), f.Morning);
+        float aureole = f.Day * f.Clarity * 0.3f * f.Strength;
         for (int i = 0; i < s_dirs.Length; i++)
         {
             Vector3 dir = s_dirs[i];
@@ -468,16 +465,16 @@ internal static class Sky
             float forward = Mathf.Pow(Mathf.Max(0f, d), 48f) * 0.9f + Mathf.Pow(Mathf.Max(0f, d), 8f) * 0.4f;
             Vector3 dirH = new Vector3(dir.x, 0f, dir.z);
             float az = dirH.sqrMagnitude > 0.000001f ? Vector3.Dot(dirH.normalized, toSunH) : 0f;
-            float above = 1f - SmoothStep(-0.03f, Mathf.Lerp(0.4f, 0.55f, mg), dir.y);
-            float wide = Mathf.Pow(Mathf.Clamp01(az * 0.5f + 0.5f), Mathf.Lerp(5f, 3f, mg)) * above;
+            float above = 1f - SmoothStep(-0.03f, Mathf.Lerp(0.4f, 0.55f, f.Morning), dir.y);
+            float wide = Mathf.Pow(Mathf.Clamp01(az * 0.5f + 0.5f), Mathf.Lerp(5f, 3f, f.Morning)) * above;
             float anti = Mathf.Pow(Mathf.Clamp01(-az * 0.5f + 0.5f), 3f) * Bell01(dir.y, 0.02f, 0.12f, 0.3f);
-            float rC = warm * (forward * 0.7f + wide * 0.35f), oC = warm * wide * 0.2f;
-            float bC = f.Afterglow * k * anti * 0.35f * (1f - mg * 0.3f), rO = aureole * forward;
-            Color c = orange * rC + red * oC + ultra * bC + Color.white * rO;
-            float alpha = Mathf.Clamp01(rC + oC + bC + rO);
+            float orangeAmt = warm * (forward * 0.7f + wide * 0.35f), redAmt = warm * wide * 0.2f;
+            float ultraAmt = f.Afterglow * f.Strength * anti * 0.35f * (1f - f.Morning * 0.3f), aureoleAmt = aureole * forward;
+            Color c = orange * orangeAmt + red * redAmt + ultra * ultraAmt + Color.white * aureoleAmt;
+            float alpha = Mathf.Clamp01(orangeAmt + redAmt + ultraAmt + aureoleAmt);
             // Divides by the total so the colour is a weighted mix of the four hues, while
             // strength rides only in alpha.
-            if (alpha > 0.0001f) c /= Mathf.Max(rC + oC + bC + rO, 0.0001f);
+            if (alpha > 0.0001f) c /= Mathf.Max(orangeAmt + redAmt + ultraAmt + aureoleAmt, 0.0001f);
             c.a = alpha * (1f - f.Night) * SmoothStep(-0.06f, 0f, dir.y);
             s_glowColors[i] = c;
         }

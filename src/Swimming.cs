@@ -1,7 +1,7 @@
 using System;
 using MelonLoader;
 using UnityEngine;
-using S = Il2CppScheduleOne.PlayerScripts.PlayerMovement;
+using Il2CppScheduleOne.PlayerScripts;
 
 namespace PrileNor;
 
@@ -67,7 +67,7 @@ static class Swimming
     /// <summary>Called from Update: decide whether to start, keep or stop swimming.</summary>
     public static void Tick()
     {
-        S pm = Game.Movement;
+        PlayerMovement pm = Game.Movement;
         if (pm == null || !Ocean.Ready || !AtmosphericsMod.Cfg.Swimming.Value)
         {
             if (Active) End(pm, keepMomentum: false);
@@ -135,13 +135,13 @@ static class Swimming
     /// <summary>
     /// Any exception while checking counts as not blocked.
     /// </summary>
-    static bool Blocked(S pm, CharacterController cc)
+    static bool Blocked(PlayerMovement pm, CharacterController cc)
     {
         try
         {
             if (!cc.enabled) return true;
             if (pm.CurrentVehicle != null || pm.IsOnLadder) return true;
-            Il2CppScheduleOne.PlayerScripts.Player lp = Game.LocalPlayer;
+            Player lp = Game.LocalPlayer;
             if (lp != null && lp.IsRagdolled) return true;
         }
         catch { }
@@ -181,7 +181,7 @@ static class Swimming
                                within + HeadAbove, GroundMask, QueryTriggerInteraction.Ignore);
     }
 
-    static void Begin(S pm, Vector3 velocity, Vector3 feet)
+    static void Begin(PlayerMovement pm, Vector3 velocity, Vector3 feet)
     {
         Active = true; s_climbing = false;
         // Keep a slice of the player's approach speed so walking in feels continuous.
@@ -199,7 +199,7 @@ static class Swimming
         }
     }
 
-    static void End(S pm, bool keepMomentum)
+    static void End(PlayerMovement pm, bool keepMomentum)
     {
         // Cleared first, so swimming is off even if the hand-back below throws.
         Active = false; s_climbing = false;
@@ -238,7 +238,7 @@ static class Swimming
     /// <summary>Layers that count as ground for the swim raycasts (terrain, buildings, the bank we climb onto).</summary>
     public static int GroundMask = ~(1 << 2);   // all layers except Ignore Raycast
 
-    static void Swim(S pm, CharacterController cc, float dt, float surfaceAtFeet)
+    static void Swim(PlayerMovement pm, CharacterController cc, float dt, float surfaceAtFeet)
     {
         AtmoConfig cfg = AtmosphericsMod.Cfg;
         Transform cam = Game.Camera;
@@ -271,15 +271,15 @@ static class Swimming
         float speed = Mathf.Max(0.5f, cfg.SwimSpeed.Value) * (fast ? 1.5f : 1f);
         // Underwater, or looking down steeper than about 33°, moves follow the full view
         // direction; otherwise they stay on the water plane.
-        bool goSurface = !nearSurface || fwd.y < -0.55f;
+        bool followView = !nearSurface || fwd.y < -0.55f;
         // Diagonal input is clamped to length 1 before scaling, so it is no faster. SwimSpeed 3
         // while sprinting gives 4.5 m/s.
-        Vector3 want = Vector3.ClampMagnitude((goSurface ? fwd : flatFwd) * axis.y + right * axis.x, 1f) * speed;
+        Vector3 want = Vector3.ClampMagnitude((followView ? fwd : flatFwd) * axis.y + right * axis.x, 1f) * speed;
         if (upHeld)        want.y = nearSurface ? 0f : speed * 0.8f;   // Space: up to the surface, then stay
         else if (downHeld) want.y = -speed * 0.8f;                     // Ctrl: dive
         float targetHead = camSurface + HeadAbove;                     // own head tracks the surface
         // At the surface and not diving along the view: hold the head at the waterline; Jump gives a hop.
-        if (nearSurface && !downHeld && !(goSurface && axis.y > 0.1f))
+        if (nearSurface && !downHeld && !(followView && axis.y > 0.1f))
         {
             // A spring toward the waterline: 0.2 m low gives 0.8 m/s up, capped at 3 m/s either
             // way.
@@ -366,18 +366,18 @@ static class Swimming
         return true;
     }
 
-    static void Climb(S pm, CharacterController cc, float dt)
+    static void Climb(PlayerMovement pm, CharacterController cc, float dt)
     {
         s_climbT += dt / ClimbTime;
         float t = Mathf.Clamp01(s_climbT);
         // The rise is complete by t = 0.625 (1 / 1.6).
-        float phase = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t * 1.6f));   // raise quickly
+        float rise = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t * 1.6f));   // raise quickly
         // Horizontal travel starts only at t = 0.35, so the player rises before stepping over the
         // edge.
         float move = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 0.35f) / 0.65f)); // step onto the bank
         Vector3 p = new Vector3(
             Mathf.Lerp(s_climbFrom.x, s_climbTo.x, move),
-            Mathf.Lerp(s_climbFrom.y, s_climbTo.y, phase),
+            Mathf.Lerp(s_climbFrom.y, s_climbTo.y, rise),
             Mathf.Lerp(s_climbFrom.z, s_climbTo.z, move));
         // The controller gets back whatever enabled state it had rather than being forced on.
         bool was = cc.enabled;

@@ -1,7 +1,7 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using S = Il2CppScheduleOne.PlayerScripts.PlayerMovement;
+using Il2CppScheduleOne.PlayerScripts;
 
 namespace PrileNor;
 
@@ -21,11 +21,11 @@ static class WaterColliderPatch
         try
         {
             if (!AtmosphericsMod.Cfg.Swimming.Value || other == null) return true;
-            Il2CppScheduleOne.PlayerScripts.Player lp = Game.LocalPlayer;
+            Player lp = Game.LocalPlayer;
             if (lp == null) return true;
             // The trigger may be hit by a child collider, so the Player is looked up among the
             // parents.
-            Il2CppScheduleOne.PlayerScripts.Player p = other.GetComponentInParent<Il2CppScheduleOne.PlayerScripts.Player>();
+            Player p = other.GetComponentInParent<Player>();
             if (p == null || p != lp) return true;                 // only the local player
             // The entering collider's position decides, not the trigger's.
             if (!Ocean.CanSwimAt(other.transform.position)) return true;
@@ -38,7 +38,7 @@ static class WaterColliderPatch
 
 /// <summary>PlayerMovement.Teleport can be called legit by doors/vehicles, title screen, etc.
 /// Leave the water before the teleport moves the player.</summary>
-[HarmonyPatch(typeof(S), nameof(S.Teleport), new Type[] { typeof(Vector3), typeof(Quaternion), typeof(bool) })]
+[HarmonyPatch(typeof(PlayerMovement), nameof(PlayerMovement.Teleport), new Type[] { typeof(Vector3), typeof(Quaternion), typeof(bool) })]
 static class TeleportRotPatch
 {
     // A prefix runs before Teleport moves the controller, so swimming ends first.
@@ -48,7 +48,7 @@ static class TeleportRotPatch
 /// <summary>
 /// The same, for the overload without a rotation.
 /// </summary>
-[HarmonyPatch(typeof(S), nameof(S.Teleport), new Type[] { typeof(Vector3), typeof(bool) })]
+[HarmonyPatch(typeof(PlayerMovement), nameof(PlayerMovement.Teleport), new Type[] { typeof(Vector3), typeof(bool) })]
 static class TeleportPatch
 {
     static void Prefix() { try { Swimming.OnTeleport(); } catch { } }

@@ -168,8 +168,8 @@ static class Waves
             float amp = Amp[i] * fade;
             if (amp < 1e-5f) continue;
             // Double, so large world coordinates keep their precision in the phase.
-            double A = K[i] * ((double)DirX[i] * x + (double)DirZ[i] * z) - Phase[i];
-            float c = (float)Math.Cos(A), s = (float)Math.Sin(A);
+            double arg = K[i] * ((double)DirX[i] * x + (double)DirZ[i] * z) - Phase[i];
+            float c = (float)Math.Cos(arg), s = (float)Math.Sin(arg);
             float qa = Q[i] * amp;
             sx += qa * DirX[i] * c;
             sz += qa * DirZ[i] * c;
