@@ -278,7 +278,7 @@ namespace PrileNor
             s_waterLayer = waterLayer;
             // Used when the player's mask can't be read or is zero; s_maskFromPlayer then stays
             // false and Tick keeps retrying.
-            int mask = -5;                  // the fallback
+            int mask = Physics.DefaultRaycastLayers;   // the fallback
             try
             {
                 PlayerMovement m = Game.Movement;

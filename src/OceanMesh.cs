@@ -71,7 +71,7 @@ internal sealed partial class OceanMesh
 
     private readonly float _level;
     private readonly float _snap;
-    private readonly int[] _active = new int[8];
+    private readonly int[] _active = new int[Waves.Count];
 
     /// <summary>NaN forces the very first LateUpdate to build</summary>
     private Vector3 _center = new(float.NaN, 0f, 0f);
@@ -129,10 +129,10 @@ internal sealed partial class OceanMesh
         _snap = _coreSpacing * 2f;
 
         // Per-line anti-alias factor for each wave.
-        _aa = new float[8][];
-        _cosA = new float[8][]; _sinA = new float[8][];
-        _cosB = new float[8][]; _sinB = new float[8][];
-        for (int w = 0; w < 8; w++)
+        _aa = new float[Waves.Count][];
+        _cosA = new float[Waves.Count][]; _sinA = new float[Waves.Count][];
+        _cosB = new float[Waves.Count][]; _sinB = new float[Waves.Count][];
+        for (int w = 0; w < Waves.Count; w++)
         {
             _aa[w] = new float[_n];
             for (int i = 0; i < _n; i++)
@@ -471,7 +471,7 @@ internal sealed partial class OceanMesh
     {
         // Gather the waves that contribute, then fill the trig displacement tables ONCE per line.
         int nActive = 0;
-        for (int wv = 0; wv < 8; wv++)
+        for (int wv = 0; wv < Waves.Count; wv++)
         {
             if (Waves.Amp[wv] > 1.0e-5f)
             {

@@ -15,7 +15,7 @@ namespace PrileNor
         /// </summary>
         public const float Radius = 180f;
         private const int BudgetPerFrame = 150;
-        public static int Mask = ~(1 << 2);
+        public static int Mask = Physics.DefaultRaycastLayers;
         /// <summary>
         /// Bumped whenever cell data changes, so readers can tell when to refresh.
         /// </summary>

@@ -24,7 +24,7 @@ internal static class Sky
 
     private static readonly string[] Names = { "sunrise", "day", "sunset", "overcast", "night" };
     private sealed class Photo { public Texture2D Tex; public float SunU; }
-    private static readonly Photo[] s_photos = new Photo[5];
+    private static readonly Photo[] s_photos = new Photo[Names.Length];
     private const float Radius = 50f;
     private const float MinElev = -6f;
     /// <summary>
@@ -372,7 +372,7 @@ internal static class Sky
         }
     }
 
-    private static readonly Color[] s_tints = new Color[5];
+    private static readonly Color[] s_tints = new Color[Names.Length];
 
     // the two heaviest photos are shown at once: the first opaque, the second blended
     // over it by its share of the two weights

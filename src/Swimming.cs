@@ -236,7 +236,7 @@ static class Swimming
     // ---------------------------------------------------------------- swim
 
     /// <summary>Layers that count as ground for the swim raycasts (terrain, buildings, the bank we climb onto).</summary>
-    public static int GroundMask = ~(1 << 2);   // all layers except Ignore Raycast
+    public static int GroundMask = Physics.DefaultRaycastLayers;
 
     static void Swim(PlayerMovement pm, CharacterController cc, float dt, float surfaceAtFeet)
     {

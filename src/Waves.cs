@@ -28,7 +28,7 @@ static class Waves
     /// <summary>Active component count per sky quality level (Low/Medium/High/Ultra);
     /// the dropped ones are the shortest wavelengths, whose contribution is also small.</summary>
     static readonly int[] ActiveByQuality = { 4, 5, 6, 8 };
-    public static int Active { get; private set; } = 8;
+    public static int Active { get; private set; } = Count;
 
     public static readonly float[] Length = new float[Count];
     public static readonly float[] K      = new float[Count];

@@ -127,6 +127,8 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public const int DefaultRaycastLayers = ~(1 << 2);   // all layers but Ignore Raycast
+
         internal static bool Overlap(Bounds a, Bounds b) =>
             a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y && a.min.z <= b.max.z && a.max.z >= b.min.z;
 
