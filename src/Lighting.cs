@@ -422,8 +422,7 @@ namespace PrileNor
             Vector3 dome = new Vector3(Mathf.Cos(ang), Mathf.Sin(ang) * Mathf.Cos(tilt), -Mathf.Sin(ang) * Mathf.Sin(tilt));
             // ...and the whole dome turns about the vertical by the configured
             // north heading.
-            float head = AtmosphericsMod.Cfg.NorthHeading.Value * Mathf.Deg2Rad;
-            return (Quaternion.Euler(0f, head * Mathf.Rad2Deg, 0f) * dome).normalized;
+            return (Quaternion.Euler(0f, AtmosphericsMod.Cfg.NorthHeading.Value, 0f) * dome).normalized;
         }
 
         private static float SunKelvin(float elev)
@@ -501,8 +500,8 @@ namespace PrileNor
             // This assumes a < b < c. At x == b it returns 1.
             if (x <= a || x >= c) return 0f;
             return x < b
-                ? UnityEngine.Mathf.SmoothStep(0f, 1f, (x - a) / (b - a))
-                : UnityEngine.Mathf.SmoothStep(1f, 0f, (x - b) / (c - b));
+                ? Mathf.SmoothStep(0f, 1f, (x - a) / (b - a))
+                : Mathf.SmoothStep(1f, 0f, (x - b) / (c - b));
         }
 
         // How much of the stock sky actually reads as a sky: 0 on a featureless
@@ -510,10 +509,10 @@ namespace PrileNor
         private static float Clarity(Material sky)
         {
             if (sky == null || !sky.HasProperty(SkyUpperID)) return 1f;
-            Color.RGBToHSV(s_skyUp.Has ? s_skyUp.Base : sky.GetColor(SkyUpperID), out float hue, out float sat, out float val);
+            Color.RGBToHSV(s_skyUp.Has ? s_skyUp.Base : sky.GetColor(SkyUpperID), out _, out float sat, out float val);
             if (val < 0.04f) return 1f;               // too dark to judge
             // Saturation 0.12 or less gives 0 and 0.4 or more gives 1. Very dark skies return 1.
-            return UnityEngine.Mathf.SmoothStep(0f, 1f, UnityEngine.Mathf.InverseLerp(0.12f, 0.4f, sat));
+            return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.12f, 0.4f, sat));
         }
 
         private static Material SkyMaterial()
@@ -551,7 +550,7 @@ namespace PrileNor
             UniversalRenderPipelineAsset asset =
                 UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline?.TryCast<UniversalRenderPipelineAsset>();
             if (asset == null)
-                asset = UnityEngine.QualitySettings.renderPipeline?.TryCast<UniversalRenderPipelineAsset>();
+                asset = QualitySettings.renderPipeline?.TryCast<UniversalRenderPipelineAsset>();
             if (asset == null) return; // no URP asset reachable; nothing to touch
 
             // Level 1 gives 90 m, 2 cascades and 2048 px. Level 2 gives 120 m and 3 cascades.

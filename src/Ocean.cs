@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using MelonLoader;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.PlayerScripts;
@@ -16,8 +15,6 @@ namespace PrileNor
     /// </summary>
     internal static class Ocean
     {
-        const float MinOceanArea = 40000f;
-
         static readonly List<Renderer> s_hidden = new List<Renderer>();
         static readonly List<Behaviour> s_disabled = new List<Behaviour>();
         static List<Rect> s_footprint = new List<Rect>();
@@ -90,8 +87,7 @@ namespace PrileNor
         /// </summary>
         public static float SurfaceHeight(float x, float z)
         {
-            Vector3 n;
-            return SurfaceHeight(x, z, out n);
+            return SurfaceHeight(x, z, out _);
         }
 
         /// <summary>Height and the surface normal at that point.</summary>
@@ -458,8 +454,6 @@ namespace PrileNor
             F(m, "_CausticsOn", 1f);
             F(m, "_CausticsBrightness", 1.2f);
 
-            F(m, "_VertexColorFoam", 0f);
-
             // Read after the overrides above, so the base includes the 0.9 normal strength. -1
             // marks a missing property, which UpdateMaterial then leaves alone.
             s_baseNormalStrength = m.HasProperty("_NormalStrength") ? m.GetFloat("_NormalStrength") : -1f;
@@ -504,7 +498,7 @@ namespace PrileNor
                 if (s_waterFeatures == null)
                 {
                     s_waterFeatures = new List<StylizedWaterRenderFeature>();
-                    foreach (StylizedWaterRenderFeature f in UnityEngine.Resources.FindObjectsOfTypeAll<StylizedWaterRenderFeature>())
+                    foreach (StylizedWaterRenderFeature f in Resources.FindObjectsOfTypeAll<StylizedWaterRenderFeature>())
                     {
                         if (f != null)
                             s_waterFeatures.Add(f);

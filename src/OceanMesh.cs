@@ -1,8 +1,8 @@
 using System;
-using HarmonyLib;
-using MelonLoader;
+using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using UnityEngine.Rendering.Universal;
+using UnityEngine.Rendering;
 
 namespace PrileNor;
 
@@ -41,8 +41,8 @@ internal sealed partial class OceanMesh
 
     // Il2Cpp has no SetArray<T>, and Unity copies managed to native on assignment anyway, so the
     // per-frame update writes into reused native arrays: allocation on the path stays at zero.
-    private readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> _vArr;
-    private readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> _nArr;
+    private readonly Il2CppStructArray<Vector3> _vArr;
+    private readonly Il2CppStructArray<Vector3> _nArr;
 
     // Per-wave displacement tables, indexed [wave][line]. The trig factors the Gerstner sum needs
     // split into per-x and per-z halves, computed once per line instead of once per vertex.
@@ -54,7 +54,7 @@ internal sealed partial class OceanMesh
     private readonly Material _tintMat;
     private bool _tintOn;
     private readonly Color32[] _tint;
-    private readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32> _tArr;
+    private readonly Il2CppStructArray<Color32> _tArr;
 
     // The mottle is a baked texture; two drifting patch fields drive the per-vertex colour.
     private const int PatchN = 128;
@@ -63,7 +63,7 @@ internal sealed partial class OceanMesh
     private float _patchDrift;
 
     // Quad-level culling: a quad whose centre lies outside the footprint union is removed.
-    private readonly System.Collections.Generic.List<Rect> _footprint;
+    private readonly List<Rect> _footprint;
     private bool[] _quadMask;
 
     /// <summary>UV units per world metre.</summary>
@@ -73,10 +73,10 @@ internal sealed partial class OceanMesh
     private readonly float _snap;
     private readonly int[] _active = new int[Waves.Count];
 
-    /// <summary>NaN forces the very first LateUpdate to build</summary>
+    /// <summary>NaN forces the very first Update to build</summary>
     private Vector3 _center = new(float.NaN, 0f, 0f);
 
-    public OceanMesh(Material material, int layer, float level, int detail, float coreSpacing, System.Collections.Generic.List<Rect> footprint, float uvPerMeter)
+    public OceanMesh(Material material, int layer, float level, int detail, float coreSpacing, List<Rect> footprint, float uvPerMeter)
     {
         _coreSpacing = coreSpacing;
         _level = level;
@@ -156,7 +156,7 @@ internal sealed partial class OceanMesh
             _normals[k] = Vector3.up;
         }
 
-        var near = new System.Collections.Generic.List<int>();
+        var near = new List<int>();
         for (int z = 0; z < _n; z++)
         {
             for (int x = 0; x < _n; x++)
@@ -173,13 +173,13 @@ internal sealed partial class OceanMesh
 
         _nearIdx = near.ToArray();
 
-        _vArr = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(nv);
-        _nArr = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(nv);
+        _vArr = new Il2CppStructArray<Vector3>(nv);
+        _nArr = new Il2CppStructArray<Vector3>(nv);
 
         _mesh = new Mesh { name = "PrileNor_Ocean" };
         // At the upper detail end the vertex count passes the 16-bit index range, which needs
         // 32-bit indices.
-        _mesh.indexFormat = nv > 65000 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16;
+        _mesh.indexFormat = nv > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16;
         _mesh.MarkDynamic();
         Copy(_verts, _vArr);
         _mesh.vertices = _vArr;
@@ -203,14 +203,14 @@ internal sealed partial class OceanMesh
         Renderer = Go.AddComponent<MeshRenderer>();
         Renderer.sharedMaterial = material;
 
-        Renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        Renderer.shadowCastingMode = ShadowCastingMode.Off;
         Renderer.receiveShadows = true;
-        Renderer.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
-        Renderer.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.BlendProbesAndSkybox;
+        Renderer.lightProbeUsage = LightProbeUsage.Off;
+        Renderer.reflectionProbeUsage = ReflectionProbeUsage.BlendProbesAndSkybox;
 
         _waterMat = material;
         _tint = new Color32[nv];
-        _tArr = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32>(nv);
+        _tArr = new Il2CppStructArray<Color32>(nv);
 
         _mesh.subMeshCount = 2;
         var tintShader = Shader.Find("Sprites/Default");
@@ -404,7 +404,7 @@ internal sealed partial class OceanMesh
     }
 
     // True when the point lies inside any footprint rect, or when there is no footprint at all.
-    public static bool InFootprint(System.Collections.Generic.List<Rect> footprint, float x, float z)
+    public static bool InFootprint(List<Rect> footprint, float x, float z)
     {
         if (footprint == null || footprint.Count == 0)
         {

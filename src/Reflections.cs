@@ -13,9 +13,9 @@ namespace PrileNor
         private static readonly int PlanarReflectionID = Shader.PropertyToID("_PlanarReflection");
         private static readonly int PlanarEnabledID = Shader.PropertyToID("_PlanarReflectionsEnabled");
         private const float ClipOffset = 0.07f;
-        private static GameObject ?s_go;
-        private static Camera ?s_cam;
-        private static RenderTexture ?s_rt;
+        private static GameObject s_go;
+        private static Camera s_cam;
+        private static RenderTexture s_rt;
         private static int s_lastFrame = -1;
         private static bool s_on, s_failed;
         public static void Reset()
@@ -32,8 +32,8 @@ namespace PrileNor
             if (Time.frameCount == s_lastFrame) { return; }
             s_lastFrame = Time.frameCount;
             Lighting.Tick();
-            Material? mat = Ocean.Material;
-            Camera? main = Game.MainCamera;
+            Material mat = Ocean.Material;
+            Camera main = Game.MainCamera;
             bool want = !s_failed && mat != null && main != null && Ocean.Ready && Ocean.Shown && AtmosphericsMod.Cfg.Reflections.Value && main.transform.position.y > Ocean.Level + 0.05f;
             // While the water isn't visible, skip the render but leave the previous enabled state
             // untouched.
@@ -41,14 +41,14 @@ namespace PrileNor
             if (!want)
             {
                 // Turns reflections off only once, on the change from on to off.
-                if (s_on) { SetEnabled(mat!, false); }
+                if (s_on) { SetEnabled(mat, false); }
                 return;
             }
             try
             {
-                Setup(main!);
-                Place(main!, Ocean.Level);
-                WorldFixups.HideForReflection(main!.transform.position);
+                Setup(main);
+                Place(main, Ocean.Level);
+                WorldFixups.HideForReflection(main.transform.position);
                 bool savedInvert = GL.invertCulling;
                 float savedLodBias = QualitySettings.lodBias;
                 try
@@ -57,7 +57,7 @@ namespace PrileNor
                     // or front faces would be dropped.
                     GL.invertCulling = !savedInvert;
                     QualitySettings.lodBias = savedLodBias * 0.5f;   // forces coarser detail in the reflection
-                    s_cam!.Render();
+                    s_cam.Render();
                 }
                 finally
                 {
@@ -67,7 +67,7 @@ namespace PrileNor
                     GL.invertCulling = savedInvert;
                     WorldFixups.RestoreAfterReflection();
                 }
-                mat!.SetTexture(PlanarReflectionID, s_rt);
+                mat.SetTexture(PlanarReflectionID, s_rt);
                 Shader.SetGlobalTexture(PlanarReflectionID, s_rt);
                 SetEnabled(mat, true);
             }
@@ -75,7 +75,7 @@ namespace PrileNor
             {
                 // Latches off for the session; only Reset clears it.
                 s_failed = true;
-                SetEnabled(mat!, false);
+                SetEnabled(mat, false);
                 AtmosphericsMod.Log.Warning("Reflections failed and are off for this session: " + ex.Message);
             }
         }
@@ -162,11 +162,11 @@ namespace PrileNor
             Vector3 rPos = new Vector3(pos.x, 2f * level - pos.y, pos.z);
             Vector3 rFwd = new Vector3(fwd.x, -fwd.y, fwd.z);
             Vector3 rUp = new Vector3(up.x, -up.y, up.z);
-            s_go!.transform.SetPositionAndRotation(rPos, Quaternion.LookRotation(rFwd, rUp));
+            s_go.transform.SetPositionAndRotation(rPos, Quaternion.LookRotation(rFwd, rUp));
             Matrix4x4 flip = Matrix4x4.identity;
             // Maps world y to 2*level - y, the same reflection applied to the view matrix.
             flip.m11 = -1f; flip.m13 = 2f * level;
-            s_cam!.worldToCameraMatrix = main.worldToCameraMatrix * flip;
+            s_cam.worldToCameraMatrix = main.worldToCameraMatrix * flip;
             Matrix4x4 v = s_cam.worldToCameraMatrix;
             Vector3 camSpacePos = v.MultiplyPoint(new Vector3(0f, level + ClipOffset, 0f));   // a little above the real surface
             Vector3 camSpaceNormal = v.MultiplyVector(Vector3.up).normalized;

@@ -24,7 +24,7 @@ namespace PrileNor
         private static readonly List<long> s_pending = new List<long>();
         private static int s_pendingIndex;
         private static Vector2Int s_lastCenter = new Vector2Int(int.MinValue, int.MinValue);
-        private static Vector2Int[] ?s_spiral;
+        private static Vector2Int[] s_spiral;
         public static void Reset()
         {
             s_cells.Clear(); s_pending.Clear(); s_pendingIndex = 0; s_lastCenter = new Vector2Int(int.MinValue, int.MinValue); Version++;
@@ -51,7 +51,7 @@ namespace PrileNor
             {
                 s_lastCenter = c;
                 s_pending.Clear(); s_pendingIndex = 0;
-                foreach (var o in s_spiral!)
+                foreach (var o in s_spiral)
                 {
                     long k = Key(c.x + o.x, c.y + o.y);
                     // Cells already sampled are skipped. s_cells is emptied only by Reset.

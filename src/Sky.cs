@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -42,7 +41,6 @@ internal static class Sky
     private static Material s_aMat, s_bMat, s_glowMat, s_sunMat, s_moonMat;
     private static Vector3[] s_dirs;
     private static Color[] s_aColors, s_bColors, s_glowColors;
-    private static Kind s_a = Kind.Day, s_b = Kind.Day;
     private static float s_lastElev = 999f, s_lastClarity = -1f;
     private static bool s_loggedQueue;
 
@@ -190,13 +188,13 @@ internal static class Sky
         s_bGo = MakeObject("SkyB", s_bMesh, s_bMat, skyLayer);
         s_glowGo = MakeObject("Glow", s_glowMesh, s_glowMat, skyLayer);
 
-        Mesh quad = s_quad = Quad();
+        s_quad = Quad();
         s_sunMat = new Material(shader) { name = "PrileNor_Sun", renderQueue = DiscQueue };
         s_sunMat.mainTexture = SunTexture();
         s_moonMat = new Material(shader) { name = "PrileNor_Moon", renderQueue = DiscQueue };
         s_moonMat.mainTexture = MoonTexture();
-        s_sunGo = MakeObject("Sun", quad, s_sunMat, skyLayer);
-        s_moonGo = MakeObject("Moon", quad, s_moonMat, skyLayer);
+        s_sunGo = MakeObject("Sun", s_quad, s_sunMat, skyLayer);
+        s_moonGo = MakeObject("Moon", s_quad, s_moonMat, skyLayer);
 
         // Subscribed once and kept in a static so the same delegate stays referenced across
         // rebuilds. It is never removed, which is why OnBeginCamera checks s_root first.
@@ -248,7 +246,7 @@ internal static class Sky
         Mesh m = new Mesh { name = name };
         // The 16-bit index limit. At most 49*129 = 6321 vertices are built, so these sizes stay
         // under it.
-        if (verts.Length > 65000) m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+        if (verts.Length > 65000) m.indexFormat = IndexFormat.UInt32;
         m.vertices = verts;
         m.uv = uv;
         m.triangles = tris;
@@ -394,7 +392,6 @@ internal static class Sky
         // B is drawn over an opaque A at alpha frac, so the result is A*(1-frac) + B*frac, which
         // matches the two weights' shares. For example, wa 0.6 and wb 0.2 give frac 0.25.
         float frac = wb > 0f ? wb / Mathf.Max(wa + wb, 0.0001f) : 0f;
-        s_a = a; s_b = b;
 
         // A full turn takes 1/(speed*0.00012) seconds, about 139 minutes at speed 1. Repeat keeps
         // the value in 0..1 so precision never drifts.

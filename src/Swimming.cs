@@ -1,5 +1,4 @@
 using System;
-using MelonLoader;
 using UnityEngine;
 using Il2CppScheduleOne.PlayerScripts;
 
@@ -155,7 +154,7 @@ static class Swimming
         Vector3 from = new Vector3(feet.x, surface + 0.6f, feet.z);
         // The ray runs from 0.6 m above the surface to 5 cm above the feet: surface 10 and feet
         // 8.5 give a start at 10.6 and a length of 2.05.
-        float dist = (from.y) - feet.y - 0.05f;
+        float dist = from.y - feet.y - 0.05f;
         // With the feet 0.55 m or more above the surface there is nothing to test, and it counts
         // as open.
         if (dist <= 0f) return true;
@@ -329,10 +328,9 @@ static class Swimming
         Vector3 feet = Feet(cc);
 
         // Is there ground (terrain or a building) right in front of us?
-        RaycastHit ahead;
         // A horizontal ray 0.2 m above the water, reaching 0.9 m past the capsule edge.
         if (!Physics.Raycast(new Vector3(feet.x, surface + 0.2f, feet.z), fwd,
-                             out ahead, radius + 0.9f, GroundMask, QueryTriggerInteraction.Ignore))
+                             out RaycastHit ahead, radius + 0.9f, GroundMask, QueryTriggerInteraction.Ignore))
             return false;
 
         // Surface height on top of the bank a little further along.
@@ -340,8 +338,7 @@ static class Swimming
         // This overrides the height from the line above: the probe always starts 2.6 m above the
         // water, so the 3.2 m ray finds ground down to 0.6 m below the surface.
         probe.y = surface + 2.6f;
-        RaycastHit top;
-        if (!Physics.Raycast(probe, Vector3.down, out top, 3.2f, GroundMask, QueryTriggerInteraction.Ignore))
+        if (!Physics.Raycast(probe, Vector3.down, out RaycastHit top, 3.2f, GroundMask, QueryTriggerInteraction.Ignore))
             return false;
 
         float climb = top.point.y - surface;

@@ -203,9 +203,9 @@ static class Waves
         {
             float shoal = Shoals.Factor(px, pz, level);
             d = Displace(px, pz, shoal, 0f, out n);
-            // Equivalent to px = x - d.x; the shoal factor is read again at each guess.
-            px = px - (px + d.x - x);
-            pz = pz - (pz + d.z - z);
+            // The shoal factor is read again at each guess.
+            px = x - d.x;
+            pz = z - d.z;
         }
         normal = n;
         return level + d.y;
